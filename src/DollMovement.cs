@@ -60,7 +60,7 @@ internal sealed class DollMovement
     /// <summary>
     /// Steer along the agent's own path, body turning as it goes. Drops any requested facing.
     /// </summary>
-    public void Move(float speed, float stoppingDistance)
+    public void Move(float speed, float stoppingDistance = 0f)
     {
         // Cleared first, even when the agent is off, so a stale facing never fights the agent's
         // own rotation.
@@ -145,7 +145,7 @@ internal sealed class DollMovement
     /// Turn to face a world position, ignoring height; <paramref name="yawOffset"/> is added to
     /// the resulting yaw. Does nothing when the position is (almost) where the doll stands.
     /// </summary>
-    public void FacePosition(Vector3 position, float yawOffset)
+    public void FacePosition(Vector3 position, float yawOffset = 0f)
     {
         Vector3 toward = position - ai.transform.position;
         toward.y = 0f;

@@ -1,0 +1,100 @@
+// Stand-in for the Unity engine's navigation: an agent walks straight at its destination over the
+// floor at its speed, slides along static boxes rather than stepping into them, and turns toward
+// its heading while it moves.
+namespace UnityEngine.AI
+{
+    public sealed class NavMeshAgent : Behaviour
+    {
+        public float radius = 0.5f;
+        public float height = 2f;
+        public float baseOffset;
+        public float speed = 3.5f;
+        public float acceleration = 8f;
+        public float angularSpeed = 120f;
+        public float stoppingDistance;
+        public bool autoBraking = true;
+        public bool updateRotation = true;
+        public ObstacleAvoidanceType obstacleAvoidanceType;
+        public int avoidancePriority = 50;
+        public Vector3 velocity;
+
+        private Vector3 target;
+        private bool hasPath;
+
+        public bool isOnNavMesh => enabled && gameObject.activeInHierarchy;
+
+        public bool SetDestination(Vector3 destination)
+        {
+            target = destination;
+            hasPath = isOnNavMesh;
+            return hasPath;
+        }
+
+        public void ResetPath()
+        {
+            hasPath = false;
+        }
+
+        // Every point of the floor is reached in a straight line.
+        public bool CalculatePath(Vector3 destination, NavMeshPath path)
+        {
+            path.status = isOnNavMesh ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+            return isOnNavMesh;
+        }
+
+        internal void Tick(float deltaTime)
+        {
+            velocity = Vector3.zero;
+            if (!hasPath || !isOnNavMesh || deltaTime <= 0f)
+            {
+                return;
+            }
+            Vector3 position = transform.position;
+            Vector3 toward = target - position;
+            toward.y = 0f;
+            float distance = toward.magnitude;
+            if (distance <= stoppingDistance || distance < 0.01f)
+            {
+                return;
+            }
+            Vector3 step = toward / distance * Mathf.Min(speed * deltaTime, distance - stoppingDistance);
+            foreach (Vector3 tried in new[] { step, new Vector3(step.x, 0f, 0f), new Vector3(0f, 0f, step.z) })
+            {
+                if (tried.sqrMagnitude > 1e-8f && !Physics.Blocks(position + tried, radius, height))
+                {
+                    transform.position = position + tried;
+                    velocity = tried / deltaTime;
+                    break;
+                }
+            }
+            if (updateRotation && velocity.sqrMagnitude > 1e-4f)
+            {
+                Vector3 euler = transform.eulerAngles;
+                euler.y = Mathf.MoveTowardsAngle(euler.y, Mathf.Atan2(velocity.x, velocity.z) * Mathf.Rad2Deg,
+                    angularSpeed * deltaTime);
+                transform.eulerAngles = euler;
+            }
+        }
+    }
+
+    public sealed class NavMeshPath
+    {
+        public NavMeshPathStatus status;
+    }
+
+    public enum NavMeshPathStatus
+    {
+        PathComplete,
+        PathPartial,
+        PathInvalid
+    }
+
+    public enum ObstacleAvoidanceType
+    {
+        NoObstacleAvoidance,
+        LowQualityObstacleAvoidance,
+        MedQualityObstacleAvoidance,
+        GoodQualityObstacleAvoidance,
+        HighQualityObstacleAvoidance
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx.Configuration;
+using Host;
+using UnityEngine;
+
+// The stand-ins hold static state.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OGWoodenDoll.Tests
+{
+    // The plug-in is loaded once, as BepInEx loads it; each test plays a fresh round with the
+    // settings at their defaults.
+    internal static class Game
+    {
+        public static readonly string ConfigPath = Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg");
+        private static bool loaded;
+
+        public static Round NewRound(Action<ModConfig> configure = null, bool asHost = true)
+        {
+            if (!loaded)
+            {
+                if (File.Exists(ConfigPath))
+                {
+                    File.Delete(ConfigPath);
+                }
+                Round.LoadPlugins();
+                loaded = true;
+            }
+            Plugin.Settings = new ModConfig(new ConfigFile(TempFile(), false));
+            configure?.Invoke(Plugin.Settings);
+            return new Round(TextWriter.Null, asHost);
+        }
+
+        public static string TempFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "OGWoodenDoll.Tests", Guid.NewGuid() + ".cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            return path;
+        }
+
+        public static void Weights(ModConfig cfg, float stare, float twerk, float flail, float grab)
+        {
+            cfg.StareWeight.Value = stare;
+            cfg.TwerkWeight.Value = twerk;
+            cfg.FlailWeight.Value = flail;
+            cfg.GrabWeight.Value = grab;
+        }
+
+        // Steps frames until the condition holds; false if the time runs out first.
+        public static bool WaitUntil(Func<bool> condition, float seconds)
+        {
+            for (float t = 0f; t < seconds && !condition(); t += Round.FrameTime)
+            {
+                Engine.Step(Round.FrameTime);
+            }
+            return condition();
+        }
+
+        public static int Played(Component doll, string clip) =>
+            doll.GetComponentsInChildren<AudioSource>(true).SelectMany(s => s.StartedClips)
+                .Count(c => c.name == "OGWoodenDoll_" + clip);
+
+        public static Transform Bone(Component doll, string name) =>
+            doll.transform.Find("Model").GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+        public static float HeadYaw(Component doll) =>
+            Mathf.DeltaAngle(0f, (Quaternion.Inverse(doll.transform.rotation) * Bone(doll, "HeadPivot").rotation).eulerAngles.y);
+    }
+}
