@@ -123,9 +123,11 @@ namespace UnityEngine
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public
                     | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!script || field.IsPublic)
+                    // An engine component was cloned whole: only its references into the hierarchy move.
+                    object value = field.GetValue(from), copy = Remap(value, map);
+                    if (script ? field.IsPublic : !ReferenceEquals(copy, value))
                     {
-                        field.SetValue(to, Remap(field.GetValue(from), map));
+                        field.SetValue(to, copy);
                     }
                 }
             }
