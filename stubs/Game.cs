@@ -373,7 +373,7 @@ public class RoundManager : NetworkBehaviour
     {
         GameObject enemy = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
         enemy.SetActive(true);
-        enemy.GetComponent<NetworkObject>().Spawn(true);
+        enemy.GetComponent<NetworkObject>().Spawn();
         SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
         enemyType.numberSpawned++;
         return enemy;

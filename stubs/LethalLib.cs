@@ -26,9 +26,7 @@ namespace LethalLib.Modules
     {
         public enum SpawnType
         {
-            Default,
-            Daytime,
-            Outside
+            Default
         }
 
         public sealed class SpawnableEnemy
@@ -65,7 +63,6 @@ namespace LethalLib.Modules
         [Flags]
         public enum LevelTypes
         {
-            None = 0,
             All = ~0
         }
     }

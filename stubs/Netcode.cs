@@ -16,8 +16,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
 
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
 
         private void Awake()
         {
@@ -26,13 +24,14 @@ namespace Unity.Netcode
 
         public bool StartHost()
         {
-            IsServer = IsHost = IsClient = true;
+            IsServer = true;
             return true;
         }
 
+        // A client is not the server.
         public bool StartClient()
         {
-            IsClient = true;
+            IsServer = false;
             return true;
         }
     }
@@ -40,7 +39,6 @@ namespace Unity.Netcode
     public class NetworkBehaviour : MonoBehaviour
     {
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsOwner => IsServer;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
 
@@ -51,20 +49,14 @@ namespace Unity.Netcode
 
     public sealed class NetworkObject : MonoBehaviour
     {
-        public bool IsSpawned { get; private set; }
-
-        public void Spawn(bool destroyWithScene = false)
+        // With no network there is no one to send the object to: the host's copy is already live.
+        public void Spawn()
         {
-            IsSpawned = true;
         }
 
-        public void Despawn(bool destroy = true)
+        public void Despawn()
         {
-            IsSpawned = false;
-            if (destroy)
-            {
-                Destroy(gameObject);
-            }
+            Destroy(gameObject);
         }
     }
 }

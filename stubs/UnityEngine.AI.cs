@@ -85,16 +85,12 @@ namespace UnityEngine.AI
     public enum NavMeshPathStatus
     {
         PathComplete,
-        PathPartial,
-        PathInvalid
+        PathInvalid = 2
     }
 
     public enum ObstacleAvoidanceType
     {
         NoObstacleAvoidance,
-        LowQualityObstacleAvoidance,
-        MedQualityObstacleAvoidance,
-        GoodQualityObstacleAvoidance,
-        HighQualityObstacleAvoidance
+        LowQualityObstacleAvoidance
     }
 }

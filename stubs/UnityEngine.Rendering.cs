@@ -87,7 +87,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        public bool enabled = true;
         public Material sharedMaterial;
         public ShadowCastingMode shadowCastingMode;
         public bool receiveShadows = true;
@@ -136,8 +135,7 @@ namespace UnityEngine
 
     public enum TextureFormat
     {
-        RGB24 = 3,
-        RGBA32 = 4
+        RGB24 = 3
     }
 
     public enum TextureWrapMode
@@ -148,9 +146,7 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Trilinear = 2
     }
 
     public class Texture : Object
