@@ -15,7 +15,16 @@ namespace OGWoodenDoll.Tests
     internal static class Game
     {
         public static readonly string ConfigPath = Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg");
+        private static readonly string TempDirectory = Path.Combine(Path.GetTempPath(), "OGWoodenDoll.Tests");
         private static bool loaded;
+
+        static Game()
+        {
+            if (Directory.Exists(TempDirectory))
+            {
+                Directory.Delete(TempDirectory, true);
+            }
+        }
 
         public static Round NewRound(Action<ModConfig> configure = null, bool asHost = true)
         {
@@ -35,7 +44,7 @@ namespace OGWoodenDoll.Tests
 
         public static string TempFile()
         {
-            string path = Path.Combine(Path.GetTempPath(), "OGWoodenDoll.Tests", Guid.NewGuid() + ".cfg");
+            string path = Path.Combine(TempDirectory, Guid.NewGuid() + ".cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             return path;
         }
