@@ -350,13 +350,13 @@ public class RoundManager : NetworkBehaviour
             return pos;
         }
         Vector3[] nodes = insideAINodes.Select(node => node.transform.position).ToArray();
+        float minX = nodes.Min(n => n.x), maxX = nodes.Max(n => n.x), minZ = nodes.Min(n => n.z), maxZ = nodes.Max(n => n.z);
         for (int i = 0; i < 10; i++)
         {
             double angle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
             float distance = radius * Mathf.Sqrt(UnityEngine.Random.value);
             var point = new Vector3(pos.x + distance * (float)Math.Cos(angle), pos.y, pos.z + distance * (float)Math.Sin(angle));
-            if (point.x >= nodes.Min(n => n.x) && point.x <= nodes.Max(n => n.x)
-                && point.z >= nodes.Min(n => n.z) && point.z <= nodes.Max(n => n.z)
+            if (point.x >= minX && point.x <= maxX && point.z >= minZ && point.z <= maxZ
                 && !Physics.Blocks(point, 0.5f, 2f))
             {
                 return point;
