@@ -1,6 +1,6 @@
 // Stand-in for BepInEx's configuration: a .cfg file of [Section] headers and Key = value lines,
 // each entry's description, type, default and range written above it as comments. The file's
-// values are read when it is made; setting an entry saves the file.
+// values are read when it is made; binding an entry the file lacks, or setting one, saves the file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -34,10 +34,6 @@ namespace BepInEx.Configuration
                     }
                 }
             }
-            else if (saveOnInit)
-            {
-                Save();
-            }
         }
 
         public string ConfigFilePath { get; }
@@ -60,6 +56,10 @@ namespace BepInEx.Configuration
                 }
             }
             entries.Add(entry);
+            if (!fileValues.ContainsKey((section, key)))
+            {
+                Save();
+            }
             return entry;
         }
 
@@ -67,10 +67,12 @@ namespace BepInEx.Configuration
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             var text = new StringBuilder();
-            foreach (IGrouping<string, ConfigEntryBase> section in entries.GroupBy(entry => entry.Section))
+            // The file's values that nothing has bound yet are kept.
+            var unbound = fileValues.Where(value => !entries.Any(entry => (entry.Section, entry.Key) == value.Key)).ToList();
+            foreach (string section in entries.Select(entry => entry.Section).Concat(unbound.Select(value => value.Key.Item1)).Distinct())
             {
-                text.AppendLine($"[{section.Key}]").AppendLine();
-                foreach (ConfigEntryBase entry in section)
+                text.AppendLine($"[{section}]").AppendLine();
+                foreach (ConfigEntryBase entry in entries.Where(entry => entry.Section == section))
                 {
                     text.AppendLine("## " + entry.Description.Description)
                         .AppendLine("# Setting type: " + entry.SettingType.Name)
@@ -80,6 +82,10 @@ namespace BepInEx.Configuration
                         text.AppendLine("# " + entry.Description.AcceptableValues.ToDescriptionString());
                     }
                     text.AppendLine(entry.Key + " = " + ConfigEntryBase.Format(entry.BoxedValue)).AppendLine();
+                }
+                foreach (KeyValuePair<(string, string), string> value in unbound.Where(value => value.Key.Item1 == section))
+                {
+                    text.AppendLine(value.Key.Item2 + " = " + value.Value).AppendLine();
                 }
             }
             File.WriteAllText(ConfigFilePath, text.ToString());

@@ -88,7 +88,10 @@ public class EnemyAI : NetworkBehaviour
         moveTowardsDestination = true;
     }
 
-    /// <summary>Visits the AI nodes within the search's width of the start, nearest first, one after another.</summary>
+    /// <summary>
+    /// Visits the AI nodes within the search's width of the start, nearest first, one after another,
+    /// passing over those the agent has no complete path to.
+    /// </summary>
     public void StartSearch(Vector3 startOfSearch, AISearchRoutine newSearch)
     {
         StopSearch(currentSearch);
@@ -130,16 +133,20 @@ public class EnemyAI : NetworkBehaviour
                 return;
             }
         }
-        if (search.unsearchedNodes.Count == 0)
-        {
-            search.inProgress = false;
-            return;
-        }
         Vector3 here = transform.position;
-        search.currentNode = search.unsearchedNodes
-            .OrderBy(node => Vector3.Distance(node.transform.position, here)).First();
-        search.unsearchedNodes.Remove(search.currentNode);
-        SetDestinationToPosition(search.currentNode.transform.position);
+        var path = new NavMeshPath();
+        foreach (GameObject node in search.unsearchedNodes.OrderBy(node => Vector3.Distance(node.transform.position, here)).ToList())
+        {
+            search.unsearchedNodes.Remove(node);
+            if (agent.CalculatePath(node.transform.position, path) && path.status == NavMeshPathStatus.PathComplete)
+            {
+                search.currentNode = node;
+                SetDestinationToPosition(node.transform.position);
+                return;
+            }
+        }
+        search.currentNode = null;
+        search.inProgress = false;
     }
 
     // There is no ship here to be in.
@@ -240,7 +247,6 @@ public class EnemyType : ScriptableObject
     public int spawnInGroupsOf = 1;
     public float PowerLevel = 1f;
     public AudioClip[] audioClips;
-    public int numberSpawned;
 }
 
 public class ScanNodeProperties : MonoBehaviour
@@ -345,19 +351,12 @@ public class RoundManager : NetworkBehaviour
     /// </summary>
     public Vector3 GetRandomNavMeshPositionInRadius(Vector3 pos, float radius)
     {
-        if (insideAINodes.Length == 0)
-        {
-            return pos;
-        }
-        Vector3[] nodes = insideAINodes.Select(node => node.transform.position).ToArray();
-        float minX = nodes.Min(n => n.x), maxX = nodes.Max(n => n.x), minZ = nodes.Min(n => n.z), maxZ = nodes.Max(n => n.z);
-        for (int i = 0; i < 10; i++)
+        for (int i = 0; i < 10 && insideAINodes.Length > 0; i++)
         {
             double angle = UnityEngine.Random.Range(0f, 2f * Mathf.PI);
             float distance = radius * Mathf.Sqrt(UnityEngine.Random.value);
             var point = new Vector3(pos.x + distance * (float)Math.Cos(angle), pos.y, pos.z + distance * (float)Math.Sin(angle));
-            if (point.x >= minX && point.x <= maxX && point.z >= minZ && point.z <= maxZ
-                && !Physics.Blocks(point, 0.5f, 2f))
+            if (OnFloor(point) && !Physics.Blocks(point, 0.5f, 2f))
             {
                 return point;
             }
@@ -365,8 +364,18 @@ public class RoundManager : NetworkBehaviour
         return pos;
     }
 
+    /// <summary>Whether the point lies within the area the AI nodes span, no more than a metre off their height.</summary>
+    internal bool OnFloor(Vector3 point)
+    {
+        Vector3[] nodes = insideAINodes.Select(node => node.transform.position).ToArray();
+        return nodes.Length > 0
+            && point.x >= nodes.Min(n => n.x) && point.x <= nodes.Max(n => n.x)
+            && point.z >= nodes.Min(n => n.z) && point.z <= nodes.Max(n => n.z)
+            && point.y >= nodes.Min(n => n.y) - 1f && point.y <= nodes.Max(n => n.y) + 1f;
+    }
+
     /// <summary>
-    /// Instantiates the type's prefab, spawns it on the network and counts it. The enemy number indexes
+    /// Instantiates the type's prefab, spawns it on the network and records it. The enemy number indexes
     /// a level's own enemy list, which this stand-in has none of: the type is always given.
     /// </summary>
     public GameObject SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType)
@@ -375,7 +384,6 @@ public class RoundManager : NetworkBehaviour
         enemy.SetActive(true);
         enemy.GetComponent<NetworkObject>().Spawn();
         SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
-        enemyType.numberSpawned++;
         return enemy;
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's player controller: health, damage and death, and a body that is pushed
-// along the floor by its fading external force and falls back to the floor when let go.
+// by its fading external force, stopped by static boxes, and falls back to the floor.
 using Unity.Netcode;
 using UnityEngine;
 
@@ -30,12 +30,31 @@ namespace GameNetcodeStuff
                 return;
             }
             float dt = Time.deltaTime;
-            Vector3 position = transform.position + new Vector3(externalForceAutoFade.x, 0f, externalForceAutoFade.z) * dt;
+            Vector3 position = transform.position, step = externalForceAutoFade * dt;
             externalForceAutoFade = Vector3.Lerp(externalForceAutoFade, Vector3.zero, 5f * dt);
+            // Sideways it slides along a box as the agent does.
+            foreach (Vector3 tried in new[] { new Vector3(step.x, 0f, step.z), new Vector3(step.x, 0f, 0f), new Vector3(0f, 0f, step.z) })
+            {
+                if (!Blocked(position + tried))
+                {
+                    position += tried;
+                    break;
+                }
+            }
             fallValue = position.y > 0f ? fallValue - 9.81f * dt : 0f;
-            position.y = Mathf.Max(0f, position.y + fallValue * dt);
+            Vector3 lifted = new Vector3(position.x, Mathf.Max(0f, position.y + step.y + fallValue * dt), position.z);
+            if (Blocked(lifted))
+            {
+                fallValue = 0f;
+            }
+            else
+            {
+                position = lifted;
+            }
             transform.position = position;
         }
+
+        private bool Blocked(Vector3 point) => Physics.Blocks(point, 0.3f, thisController != null ? thisController.height : 2f);
 
         // The force would fling a dead body; this stand-in leaves none.
         public void DamagePlayer(int damageNumber, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, Vector3 force = default)

@@ -36,7 +36,6 @@ namespace LethalLib.Modules
             public Levels.LevelTypes spawnLevels;
             public SpawnType spawnType;
             public TerminalNode terminalNode;
-            public TerminalKeyword infoKeyword;
         }
 
         public static readonly List<SpawnableEnemy> spawnableEnemies = new List<SpawnableEnemy>();
@@ -53,7 +52,7 @@ namespace LethalLib.Modules
             spawnableEnemies.Add(new SpawnableEnemy
             {
                 enemy = enemy, rarity = rarity, spawnLevels = levelFlags, spawnType = spawnType,
-                terminalNode = infoNode, infoKeyword = infoKeyword
+                terminalNode = infoNode
             });
         }
     }

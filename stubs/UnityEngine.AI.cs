@@ -35,11 +35,27 @@ namespace UnityEngine.AI
             hasPath = false;
         }
 
-        // Every point of the floor is reached in a straight line.
+        /// <summary>
+        /// Complete when the destination is on the facility's floor and the agent's straight walk there
+        /// meets no static box; partial when the walk is blocked; invalid off the floor.
+        /// </summary>
         public bool CalculatePath(Vector3 destination, NavMeshPath path)
         {
-            path.status = isOnNavMesh ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
-            return isOnNavMesh;
+            if (!isOnNavMesh || RoundManager.Instance == null || !RoundManager.Instance.OnFloor(destination))
+            {
+                path.status = NavMeshPathStatus.PathInvalid;
+                return false;
+            }
+            Vector3 start = transform.position, walk = destination - start;
+            walk.y = 0f;
+            int steps = (int)System.Math.Ceiling(walk.magnitude / (radius / 2f));
+            bool clear = true;
+            for (int i = 1; i <= steps && clear; i++)
+            {
+                clear = !Physics.Blocks(start + walk * i / steps, radius, height);
+            }
+            path.status = clear ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
+            return true;
         }
 
         internal void Tick(float deltaTime)
@@ -85,7 +101,8 @@ namespace UnityEngine.AI
     public enum NavMeshPathStatus
     {
         PathComplete,
-        PathInvalid = 2
+        PathPartial,
+        PathInvalid
     }
 
     public enum ObstacleAvoidanceType

@@ -39,22 +39,14 @@ namespace UnityEngine
             target.kept = true;
         }
 
-        public static void Destroy(Object obj)
+        public static void Destroy(GameObject go)
         {
-            if (obj == null)
+            if (go == null)
             {
                 return;
             }
-            if (obj is GameObject go)
-            {
-                go.transform.SetParent(null, true);
-                Engine.DestroyTree(go);
-            }
-            else
-            {
-                obj.destroyed = true;
-                live.Remove(obj);
-            }
+            go.transform.SetParent(null, true);
+            Engine.DestroyTree(go);
         }
 
         /// <summary>

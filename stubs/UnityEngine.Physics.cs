@@ -52,7 +52,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
     }
 
     public static class Physics
@@ -68,7 +67,7 @@ namespace UnityEngine
         {
             Vector3 unit = direction.normalized;
             float distance = Cast(origin, unit, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = new RaycastHit { point = origin + unit * distance, distance = distance };
+            hitInfo = new RaycastHit { point = origin + unit * distance };
             return distance <= maxDistance;
         }
 

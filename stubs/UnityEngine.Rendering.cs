@@ -169,15 +169,9 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>Takes the size from a PNG or JPEG header; false for anything else.</summary>
+        /// <summary>Takes the size from a JPEG header; false for anything else.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
-            if (data.Length >= 24 && data[0] == 0x89 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G')
-            {
-                tex.width = BigEndian(data, 16, 4);
-                tex.height = BigEndian(data, 20, 4);
-                return true;
-            }
             if (data.Length < 4 || data[0] != 0xFF || data[1] != 0xD8)
             {
                 return false;

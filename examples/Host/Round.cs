@@ -215,10 +215,11 @@ namespace Host
         public void End()
         {
             output.WriteLine("the round ends");
-            foreach (EnemyAI doll in Dolls.ToList())
+            List<EnemyAI> dolls = Dolls.ToList();
+            for (int i = 0; i < dolls.Count; i++)
             {
-                output.WriteLine($"doll {Dolls.IndexOf(doll)} despawned");
-                doll.NetworkObject.Despawn();
+                output.WriteLine($"doll {i} despawned");
+                dolls[i].NetworkObject.Despawn();
             }
             Status();
         }
