@@ -43,12 +43,20 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every object not kept across scenes and sets the clock and random numbers back.</summary>
+        /// <summary>
+        /// Destroys every object not kept across scenes, and the scene's shaders, and sets the clock
+        /// and random numbers back.
+        /// </summary>
         public static void Reset()
         {
             foreach (GameObject go in Object.live.OfType<GameObject>().Where(go => go.transform.parent == null && !go.kept).ToList())
             {
                 Object.Destroy(go);
+            }
+            foreach (Shader shader in Object.live.OfType<Shader>().Where(shader => !shader.kept).ToList())
+            {
+                shader.destroyed = true;
+                Object.live.Remove(shader);
             }
             Time.time = 0f;
             Time.deltaTime = 0f;

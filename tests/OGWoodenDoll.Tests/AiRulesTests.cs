@@ -15,7 +15,8 @@ namespace OGWoodenDoll.Tests
             var sight = new DollMovement(round.Spawn(0f, 0f), Plugin.Settings);
             PlayerControllerB[] players = round.Players;
             round.PlacePlayer(0, 0f, 8f);
-            round.PlacePlayer(1, 0f, -8f);
+            // 60 degrees off forward, outside the 45 either side.
+            round.PlacePlayer(1, 6.9f, 4f);
             round.PlacePlayer(2, 0f, 20f);
             round.PlacePlayer(3, -4f, 8f);
             round.Box(new Vector3(-2f, 1.5f, 4f), new Vector3(1f, 3f, 1f));
@@ -63,12 +64,43 @@ namespace OGWoodenDoll.Tests
                 Game.Weights(c, 0f, 0f, 1f, 0f);
                 c.FlingForce.Value = 0f;
                 c.FlingUpForce.Value = 0f;
-                c.MaxHitsPerAttack.Value = 3;
             });
             OGWoodenDollAI doll = Engaged(round);
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Attacking, 3f));
             Assert.True(Game.WaitUntil(() => doll.State != DollState.Attacking, 2f));
-            Assert.Equal(25, round.Players[0].health);
+            // Two of the clip's four strikes, as MaxHitsPerAttack is 2.
+            Assert.Equal(50, round.Players[0].health);
+        }
+
+        [Fact]
+        public void ATwerkCoolsDownSoAStareAfterItLeadsToAChase()
+        {
+            Round round = Game.NewRound(c =>
+            {
+                Game.Weights(c, 1f, 1f, 0f, 0f);
+                c.StareSeconds.Value = 1f;
+                c.TwerkDuration.Value = 1f;
+            });
+            OGWoodenDollAI doll = Engaged(round);
+            bool Staring() => doll.State == DollState.Staring || doll.State == DollState.Pointing;
+            Assert.True(Game.WaitUntil(() => doll.State == DollState.Twerking, 3f));
+            Assert.True(Game.WaitUntil(Staring, 2f));
+            Assert.True(Game.WaitUntil(() => !Staring(), 2f));
+            Assert.Equal(DollState.Chasing, doll.State);
+        }
+
+        [Fact]
+        public void WithTwerkingOffADollThatCannotReachItsTargetFlanks()
+        {
+            Round round = Game.NewRound(c =>
+            {
+                Game.Weights(c, 0f, 0f, 1f, 0f);
+                c.EnableTwerking.Value = false;
+            });
+            round.Box(new Vector3(0f, 0.5f, 3f), new Vector3(20f, 1f, 0.5f));
+            OGWoodenDollAI doll = Engaged(round);
+            Assert.True(Game.WaitUntil(() => !doll.movingTowardsTargetPlayer, 4f));
+            Assert.InRange(Vector3.Distance(doll.destination, round.Players[0].transform.position), 0.01f, 8f);
         }
 
         [Fact]
@@ -138,6 +170,8 @@ namespace OGWoodenDoll.Tests
         public void ADisabledEnemyIsRegisteredWithRarityAndCapZero()
         {
             Game.NewRound(c => c.EnemyEnabled.Value = false);
+            // The plug-in registers at load, before a round's scene has brought the lit shader.
+            Engine.Reset();
             (EnemyType, GameObject, TerminalNode) registered =
                 (EnemyRegistration.EnemyType, EnemyRegistration.Prefab, EnemyRegistration.InfoNode);
             try

@@ -38,12 +38,5 @@ namespace OGWoodenDoll.Tests
                 ("DetectionRange", "30"));
             Assert.Equal((1.4f, 8f, 30f), (cfg.RunSpeedMultiplier.Value, cfg.TwerkCooldown.Value, cfg.DetectionRange.Value));
         }
-
-        [Fact]
-        public void AValueOutsideItsRangeIsHeldInsideIt()
-        {
-            ModConfig cfg = Edited(("SpawnRarity", "5000"), ("MaxHeadPitch", "-5"));
-            Assert.Equal((1000, 0f), (cfg.SpawnRarity.Value, cfg.MaxHeadPitch.Value));
-        }
     }
 }

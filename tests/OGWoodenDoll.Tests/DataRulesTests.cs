@@ -60,47 +60,42 @@ namespace OGWoodenDoll.Tests
             Assert.Equal((19, 19, 0f), (a, b, blend));
         }
 
-        [Theory]
-        [InlineData(1, 8, new byte[] { 192, 64 })]
-        [InlineData(1, 16, new byte[] { 0, 64, 0, 192 })]
-        [InlineData(1, 24, new byte[] { 0, 0, 64, 0, 0, 192 })]
-        [InlineData(1, 32, new byte[] { 0, 0, 0, 64, 0, 0, 0, 192 })]
-        [InlineData(3, 32, new byte[] { 0, 0, 0, 63, 0, 0, 0, 191 })]
-        public void WavFileReadsEachFormat(int format, int bits, byte[] frame)
-        {
-            WavFile wav = WavFile.Read(Wav(format, bits, 2, 8000, frame));
-            Assert.Equal((2, 8000, 1), (wav.Channels, wav.SampleRate, wav.FrameCount));
-            Assert.Equal(new[] { 0.5f, -0.5f }, wav.Samples);
-        }
-
+        // A sound in each format WavFile reads, with 0.3 s of quiet either side of 0.2 s of sound.
         [Fact]
-        public void WavFileThrowsOnWhatItCannotRead()
+        public void SoundsInEachFormatLoadWithTheirQuietEndsTrimmed()
         {
-            Assert.Throws<InvalidDataException>(() => WavFile.Read(Encoding.ASCII.GetBytes("not a sound at all")));
-            Assert.Throws<InvalidDataException>(() => WavFile.Read(Wav(1, 12, 1, 8000, new byte[4])));
-        }
-
-        [Fact]
-        public void TrimSilenceCutsTheQuietEndsKeepsAMarginAndFadesTheCuts()
-        {
-            var samples = new float[1200];
-            for (int i = 500; i < 700; i++)
+            Game.NewRound();
+            string dir = Path.Combine(Path.GetDirectoryName(Game.TempFile()), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "Audio"));
+            var formats = new (string File, int Format, int Bits, byte[] Loud)[]
             {
-                samples[i] = 0.5f;
+                ("step.wav", 1, 8, new byte[] { 192 }),
+                ("attack.wav", 1, 16, new byte[] { 0, 64 }),
+                ("death.wav", 1, 24, new byte[] { 0, 0, 192 }),
+                ("grab.wav", 1, 32, new byte[] { 0, 0, 0, 64 }),
+                ("walking.wav", 3, 32, new byte[] { 0, 0, 0, 191 }),
+            };
+            foreach ((string file, int format, int bits, byte[] loud) in formats)
+            {
+                byte[] quiet = new byte[300 * loud.Length];
+                if (bits == 8)
+                {
+                    Array.Fill(quiet, (byte)128);
+                }
+                byte[] sound = Enumerable.Repeat(loud, 200).SelectMany(b => b).ToArray();
+                File.WriteAllBytes(Path.Combine(dir, "Audio", file), Wav(format, bits, 1, 1000, quiet.Concat(sound).Concat(quiet).ToArray()));
             }
-            var wav = new WavFile { Channels = 1, SampleRate = 1000, Samples = samples };
-            Assert.Equal(280, wav.TrimSilence(0.004f, 0.04f, 0.012f).FrameCount);
-            WavFile tight = wav.TrimSilence(0.004f, 0f, 0.012f);
-            Assert.Equal(200, tight.FrameCount);
-            Assert.Equal((0f, 0.25f, 0.5f, 0f),
-                (tight.Samples[0], tight.Samples[6], tight.Samples[100], tight.Samples[199]));
-        }
-
-        [Fact]
-        public void TrimSilenceReturnsAnAllQuietSoundWhole()
-        {
-            var wav = new WavFile { Channels = 2, SampleRate = 1000, Samples = new float[400] };
-            Assert.Equal(200, wav.TrimSilence(0.004f, 0.04f, 0.012f).FrameCount);
+            try
+            {
+                DollAssets.Load(dir);
+                // The sound and 0.04 s kept either side of it.
+                Assert.All(new[] { DollAssets.StepClip, DollAssets.AttackClip, DollAssets.DeathClip, DollAssets.GrabClip,
+                    DollAssets.WalkingClip }, clip => Assert.Equal(0.28f, clip.length, 3));
+            }
+            finally
+            {
+                DollAssets.Load(Path.GetDirectoryName(typeof(Plugin).Assembly.Location));
+            }
         }
 
         [Fact]

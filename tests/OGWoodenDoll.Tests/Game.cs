@@ -15,15 +15,19 @@ namespace OGWoodenDoll.Tests
     internal static class Game
     {
         public static readonly string ConfigPath = Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg");
-        private static readonly string TempDirectory = Path.Combine(Path.GetTempPath(), "OGWoodenDoll.Tests");
+        // Each run has a folder of its own, removed when the run ends.
+        private static readonly string TempDirectory = Path.Combine(Path.GetTempPath(), "OGWoodenDoll.Tests." + Guid.NewGuid());
         private static bool loaded;
 
         static Game()
         {
-            if (Directory.Exists(TempDirectory))
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
             {
-                Directory.Delete(TempDirectory, true);
-            }
+                if (Directory.Exists(TempDirectory))
+                {
+                    Directory.Delete(TempDirectory, true);
+                }
+            };
         }
 
         public static Round NewRound(Action<ModConfig> configure = null, bool asHost = true)
@@ -74,7 +78,14 @@ namespace OGWoodenDoll.Tests
         public static Transform Bone(Component doll, string name) =>
             doll.transform.Find("Model").GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
-        public static float HeadYaw(Component doll) =>
-            Mathf.DeltaAngle(0f, (Quaternion.Inverse(doll.transform.rotation) * Bone(doll, "HeadPivot").rotation).eulerAngles.y);
+        // The head's turn against the body; a positive pitch looks down.
+        public static (float Yaw, float Pitch) Head(Component doll)
+        {
+            Vector3 look = (Quaternion.Inverse(doll.transform.rotation) * Bone(doll, "HeadPivot").rotation).eulerAngles;
+            return (Mathf.DeltaAngle(0f, look.y), Mathf.DeltaAngle(0f, look.x));
+        }
+
+        // Whether the bone, hanging down at rest, points up.
+        public static bool Raised(Component doll, string bone) => (Bone(doll, bone).rotation * -Vector3.up).y > 0.9f;
     }
 }

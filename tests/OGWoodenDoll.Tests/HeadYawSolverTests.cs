@@ -30,9 +30,8 @@ namespace OGWoodenDoll.Tests
         [Fact]
         public void WrapSignedWrapsIntoMinus180To180()
         {
-            Assert.Equal(new[] { -10f, 180f, 180f, 180f },
-                new[] { HeadYawSolver.WrapSigned(-370f), HeadYawSolver.WrapSigned(540f), HeadYawSolver.WrapSigned(-540f),
-                    HeadYawSolver.WrapSigned(-180f) });
+            Assert.Equal(new[] { -10f, -170f, 180f },
+                new[] { HeadYawSolver.WrapSigned(-370f), HeadYawSolver.WrapSigned(190f), HeadYawSolver.WrapSigned(-540f) });
         }
 
         [Fact]

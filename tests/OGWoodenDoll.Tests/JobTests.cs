@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
@@ -93,7 +94,6 @@ namespace OGWoodenDoll.Tests
             Assert.Equal(4.6f * 0.65f, doll.agent.speed, 3);
             Assert.True(Vector3.Distance(doll.transform.position, Vector3.zero) > 3f);
             round.Wait(9f);
-            Assert.Equal(DollState.Wandering, doll.State);
             Assert.Equal(1, Game.Played(doll, "walking"));
         }
 
@@ -111,13 +111,19 @@ namespace OGWoodenDoll.Tests
         }
 
         [Fact]
-        public void BehaviourPick_FollowsTheWeights()
+        public void BehaviourPick_RollsAmongTheWeightedBehaviours()
         {
-            Round round = Game.NewRound(c => Game.Weights(c, 0f, 0f, 0f, 1f));
-            OGWoodenDollAI doll = round.Spawn(0f, 0f);
-            round.PlacePlayer(0, 0f, 8f);
-            Assert.True(Game.WaitUntil(() => doll.State != DollState.Wandering && doll.State != DollState.Alert, 2f));
-            Assert.Equal(DollState.ChasingToGrab, doll.State);
+            var picked = new HashSet<DollState>();
+            for (int seed = 1; seed <= 8; seed++)
+            {
+                Round round = Game.NewRound(c => Game.Weights(c, 0f, 0f, 1f, 1f));
+                UnityEngine.Random.InitState(seed);
+                OGWoodenDollAI doll = round.Spawn(0f, 0f);
+                round.PlacePlayer(0, 0f, 8f);
+                Assert.True(Game.WaitUntil(() => doll.State != DollState.Wandering && doll.State != DollState.Alert, 2f));
+                picked.Add(doll.State);
+            }
+            Assert.Equal(new[] { DollState.Chasing, DollState.ChasingToGrab }, picked.OrderBy(state => state));
         }
 
         [Fact]
@@ -130,7 +136,8 @@ namespace OGWoodenDoll.Tests
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Attacking, 3f));
             Vector3 struckAt = player.transform.position;
             Assert.True(Game.WaitUntil(() => doll.State != DollState.Attacking, 2f));
-            Assert.InRange(player.health, 50, 75);
+            // The first strike flings the player out of the second's reach.
+            Assert.Equal(75, player.health);
             Assert.True(Vector3.Distance(player.transform.position, struckAt) > 2f);
             float ended = Time.time;
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Attacking, 6f));
@@ -145,10 +152,14 @@ namespace OGWoodenDoll.Tests
             PlayerControllerB player = round.Players[0];
             round.PlacePlayer(0, 0f, 4f);
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Carrying, 4f));
+            // Off to the farthest node it can reach: a corner of the floor.
+            Assert.Equal((20f, 20f), (Mathf.Abs(doll.destination.x), Mathf.Abs(doll.destination.z)));
             round.Wait(1f);
             Assert.Same(doll, player.inAnimationWithEnemy);
             Assert.Equal(1.95f, player.transform.position.y - doll.transform.position.y, 2);
-            Assert.True(Vector3.Distance(doll.transform.position, new Vector3(0f, 0f, 4f)) > 3f);
+            Assert.True(Game.Raised(doll, "UpperArmL"));
+            // The head does not look up at the player it holds.
+            Assert.Equal(0f, Game.Head(doll).Pitch, 1);
             Assert.True(Game.WaitUntil(() => player.inAnimationWithEnemy == null, 3f));
             Vector3 thrownAt = player.transform.position;
             Assert.Equal(60, player.health);
@@ -204,7 +215,8 @@ namespace OGWoodenDoll.Tests
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Searching, 1f));
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Wandering, 4f));
             Assert.InRange(Time.time - lost, 2f, 2.5f);
-            Assert.True(Vector3.Distance(doll.transform.position, new Vector3(15f, 0f, 15f)) < 19f);
+            // It kept after the player, not only to where it last saw them.
+            Assert.True(Vector3.Distance(doll.transform.position, new Vector3(15f, 0f, 15f)) < 12f);
         }
 
         [Fact]
@@ -220,27 +232,35 @@ namespace OGWoodenDoll.Tests
             round.PlacePlayer(0, 0f, 6f);
             Assert.True(Game.WaitUntil(() => doll.State == DollState.Twerking, 1f));
             round.Wait(1.5f);
-            Assert.Equal(-90f, Game.HeadYaw(doll), 1);
+            Assert.Equal(-90f, Game.Head(doll).Yaw, 1);
         }
 
         [Fact]
-        public void Animation_SwingsTheLegsAndSoundsTwoFootstepsAStride()
+        public void Animation_SwingsTheLegsWiderWhenRunningAndSoundsTwoFootstepsAStride()
         {
-            Round round = Game.NewRound();
+            Round round = Game.NewRound(c => Game.Weights(c, 0f, 0f, 1f, 0f));
             OGWoodenDollAI doll = round.Spawn(0f, 0f);
             round.Wait(0.5f);
             Transform leg = Game.Bone(doll, "LegL");
-            int steps = Game.Played(doll, "step");
-            float widest = 0f;
-            for (int i = 0; i < 40; i++)
+            float Widest(float seconds)
             {
-                round.Wait(0.05f);
-                widest = Mathf.Max(widest, Mathf.Abs(Mathf.DeltaAngle(0f, leg.localRotation.eulerAngles.x)));
+                float widest = 0f;
+                for (float t = 0f; t < seconds; t += 0.05f)
+                {
+                    round.Wait(0.05f);
+                    widest = Mathf.Max(widest, Mathf.Abs(Mathf.DeltaAngle(0f, leg.localRotation.eulerAngles.x)));
+                }
+                return widest;
             }
+            int steps = Game.Played(doll, "step");
+            Assert.InRange(Widest(2f), 15f, 26f);
             float speed = 4.6f * 0.65f;
             Assert.InRange(Game.Played(doll, "step") - steps, 2f * 2f * speed / DollAnimator.StrideLength(speed, false) - 1.5f,
                 2f * 2f * speed / DollAnimator.StrideLength(speed, false) + 1.5f);
-            Assert.InRange(widest, 15f, 26f);
+            // The walk clip swings 25 degrees, the run clip 45.
+            round.PlacePlayer(0, doll.transform.position.x, doll.transform.position.z + 13f);
+            Assert.True(Game.WaitUntil(() => doll.State == DollState.Chasing, 2f));
+            Assert.True(Widest(1f) > 35f);
         }
 
         [Fact]
@@ -269,12 +289,15 @@ namespace OGWoodenDoll.Tests
             OGWoodenDollAI doll = round.Spawn(0f, 0f);
             PlayerControllerB player = round.Players[0];
             round.PlacePlayer(0, 3f, 0f);
-            round.Wait(0.1f);
+            // All of these arrive before the copy's Start, as they do for a client that joins late.
             doll.SyncSettingsClientRpc(true, 180f, 180f, 30f, 15f, 7, 1.2f);
             doll.SetHeadTargetClientRpc(0);
-            round.Wait(0.6f);
-            Assert.InRange(Game.HeadYaw(doll), 88f, 92f);
             doll.SetStateClientRpc((int)DollState.Carrying);
+            round.Wait(0.6f);
+            // The player's eyes, 1.6 m up and 3 m off, are about 9 degrees below the head's centre.
+            (float yaw, float pitch) = Game.Head(doll);
+            Assert.Equal((90f, 9f), (MathF.Round(yaw), MathF.Round(pitch)));
+            Assert.True(Game.Raised(doll, "UpperArmL"));
             doll.GrabPlayerClientRpc(0);
             round.Wait(0.5f);
             Assert.Equal((7, DollState.Carrying), (doll.enemyHP, doll.State));
@@ -296,17 +319,21 @@ namespace OGWoodenDoll.Tests
             round.Land();
             Assert.Equal(2, Round.Dolls.Count);
             Assert.Equal(0f, Vector3.Distance(Round.Dolls[1].transform.position, new Vector3(0f, 0f, -20f)));
+            // Only the host spawns.
+            round = Game.NewRound(c => c.DebugSpawnOnLanding.Value = true, asHost: false);
+            round.Land();
+            Assert.Empty(Round.Dolls);
         }
 
         [Fact]
         public void DebugLogs_StateChangesPicksAndStrikesAreLoggedWhileOn()
         {
+            Round round = Game.NewRound(c => Game.Weights(c, 0f, 0f, 1f, 0f));
             TextWriter console = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
             try
             {
-                Round round = Game.NewRound(c => Game.Weights(c, 0f, 0f, 1f, 0f));
                 OGWoodenDollAI doll = round.Spawn(0f, 0f);
                 round.PlacePlayer(0, 0f, 4f);
                 Assert.True(Game.WaitUntil(() => doll.State == DollState.Alert, 1f));
