@@ -33,17 +33,10 @@ namespace GameNetcodeStuff
             Vector3 position = transform.position, step = externalForceAutoFade * dt;
             externalForceAutoFade = Vector3.Lerp(externalForceAutoFade, Vector3.zero, 5f * dt);
             // Sideways it slides along a box as the agent does.
-            foreach (Vector3 tried in new[] { new Vector3(step.x, 0f, step.z), new Vector3(step.x, 0f, 0f), new Vector3(0f, 0f, step.z) })
-            {
-                if (!Blocked(position + tried))
-                {
-                    position += tried;
-                    break;
-                }
-            }
+            position += Physics.Slide(position, new Vector3(step.x, 0f, step.z), BodyRadius, BodyHeight);
             fallValue = position.y > 0f ? fallValue - 9.81f * dt : 0f;
             Vector3 lifted = new Vector3(position.x, Mathf.Max(0f, position.y + step.y + fallValue * dt), position.z);
-            if (Blocked(lifted))
+            if (Physics.Blocks(lifted, BodyRadius, BodyHeight))
             {
                 fallValue = 0f;
             }
@@ -54,7 +47,9 @@ namespace GameNetcodeStuff
             transform.position = position;
         }
 
-        private bool Blocked(Vector3 point) => Physics.Blocks(point, 0.3f, thisController != null ? thisController.height : 2f);
+        private const float BodyRadius = 0.3f;
+
+        private float BodyHeight => thisController != null ? thisController.height : 2f;
 
         // The force would fling a dead body; this stand-in leaves none.
         public void DamagePlayer(int damageNumber, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, Vector3 force = default)

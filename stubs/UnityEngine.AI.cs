@@ -74,15 +74,9 @@ namespace UnityEngine.AI
                 return;
             }
             Vector3 step = toward / distance * Mathf.Min(speed * deltaTime, distance - stoppingDistance);
-            foreach (Vector3 tried in new[] { step, new Vector3(step.x, 0f, 0f), new Vector3(0f, 0f, step.z) })
-            {
-                if (tried.sqrMagnitude > 1e-8f && !Physics.Blocks(position + tried, radius, height))
-                {
-                    transform.position = position + tried;
-                    velocity = tried / deltaTime;
-                    break;
-                }
-            }
+            Vector3 taken = Physics.Slide(position, step, radius, height);
+            transform.position = position + taken;
+            velocity = taken / deltaTime;
             if (updateRotation && velocity.sqrMagnitude > 1e-4f)
             {
                 Vector3 euler = transform.eulerAngles;

@@ -55,8 +55,7 @@ namespace UnityEngine
             }
             foreach (Shader shader in Object.live.OfType<Shader>().Where(shader => !shader.kept).ToList())
             {
-                shader.destroyed = true;
-                Object.live.Remove(shader);
+                Object.Destroy(shader);
             }
             Time.time = 0f;
             Time.deltaTime = 0f;

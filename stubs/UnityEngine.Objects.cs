@@ -39,14 +39,22 @@ namespace UnityEngine
             target.kept = true;
         }
 
-        public static void Destroy(GameObject go)
+        public static void Destroy(Object obj)
         {
-            if (go == null)
+            if (obj == null)
             {
                 return;
             }
-            go.transform.SetParent(null, true);
-            Engine.DestroyTree(go);
+            if (obj is GameObject go)
+            {
+                go.transform.SetParent(null, true);
+                Engine.DestroyTree(go);
+            }
+            else
+            {
+                obj.destroyed = true;
+                live.Remove(obj);
+            }
         }
 
         /// <summary>

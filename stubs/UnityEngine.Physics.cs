@@ -119,6 +119,22 @@ namespace UnityEngine
                 && point.z + radius > box.Min.z && point.z - radius < box.Max.z
                 && point.y + height > box.Min.y && point.y < box.Max.y);
 
+        /// <summary>
+        /// The part of a sideways step such a body can take: the whole step, else its move along one
+        /// axis, else none, so it slides along a box rather than stepping into it.
+        /// </summary>
+        internal static Vector3 Slide(Vector3 from, Vector3 step, float radius, float height)
+        {
+            foreach (Vector3 tried in new[] { step, new Vector3(step.x, 0f, 0f), new Vector3(0f, 0f, step.z) })
+            {
+                if (tried.sqrMagnitude > 1e-8f && !Blocks(from + tried, radius, height))
+                {
+                    return tried;
+                }
+            }
+            return Vector3.zero;
+        }
+
         private static IEnumerable<BoxCollider> Boxes() =>
             Object.live.OfType<BoxCollider>().Where(box => box.enabled && box.gameObject.activeInHierarchy).ToList();
     }
