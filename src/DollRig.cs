@@ -82,6 +82,10 @@ internal static class DollRig
             prefabRenderers.Add(mr);
             // Must be 0 to 3, an index into the four-entry materials array.
             prefabMaterialIndex.Add(part.Material);
+            if (materialsReady)
+            {
+                mr.sharedMaterial = materials[part.Material];
+            }
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
             mr.receiveShadows = true;
         }

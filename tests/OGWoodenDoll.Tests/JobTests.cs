@@ -83,6 +83,9 @@ namespace OGWoodenDoll.Tests
             Assert.Equal(4, renderers.Select(r => r.sharedMaterial).Distinct().Count());
             Material wood = renderers.First(r => r.sharedMaterial.name == "OGWoodenDoll_Wood").sharedMaterial;
             Assert.Equal("OGWoodenDoll_wood", wood.GetTexture("_BaseColorMap").name);
+            // A rig built after the materials exist gets them as well.
+            Transform later = DollRig.Build(new GameObject("Later").transform, DollAssets.Data);
+            Assert.All(later.GetComponentsInChildren<MeshRenderer>(true), r => Assert.NotNull(r.sharedMaterial));
         }
 
         [Fact]
