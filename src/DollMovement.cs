@@ -1,7 +1,5 @@
 using GameNetcodeStuff;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace OGWoodenDoll;
 

@@ -1,12 +1,4 @@
-using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
-using GameNetcodeStuff;
-using HarmonyLib;
-using LethalLib.Modules;
-using Unity.Netcode;
-using UnityEngine;
-using UnityEngine.AI;
 
 namespace OGWoodenDoll
 {

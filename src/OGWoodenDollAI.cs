@@ -1,10 +1,6 @@
-using System;
-using System.Runtime.CompilerServices;
-using BepInEx;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using DunGen;
 using GameNetcodeStuff;
 
 namespace OGWoodenDoll

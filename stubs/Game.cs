@@ -387,11 +387,3 @@ public class RoundManager : NetworkBehaviour
         return enemy;
     }
 }
-
-namespace DunGen
-{
-    // The game's dungeon generator; the facility here is laid out by the host instead.
-    public class Dungeon : MonoBehaviour
-    {
-    }
-}
