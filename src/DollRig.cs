@@ -154,16 +154,16 @@ internal static class DollRig
             materials[i] = new Material(lit);
             Object.DontDestroyOnLoad(materials[i]);
         }
-        materials[0].name = "OGWoodenDoll_Wood";
-        materials[1].name = "OGWoodenDoll_Shoe";
-        materials[2].name = "OGWoodenDoll_Head";
-        materials[3].name = "OGWoodenDoll_Pin";
+        materials[DollData.MaterialWood].name = "OGWoodenDoll_Wood";
+        materials[DollData.MaterialShoe].name = "OGWoodenDoll_Shoe";
+        materials[DollData.MaterialHead].name = "OGWoodenDoll_Head";
+        materials[DollData.MaterialPin].name = "OGWoodenDoll_Pin";
 
         // Index order is part of the data contract: 0 wood, 1 shoe, 2 head, 3 pin.
-        Setup(materials[0], DollAssets.WoodTexture, Color.white, 0.62f);
-        Setup(materials[2], DollAssets.HeadTexture, Color.white, 0.62f);
-        Setup(materials[1], null, new Color(0.19f, 0.11f, 0.075f), 0.45f);
-        Setup(materials[3], null, new Color(0.13f, 0.09f, 0.07f), 0.35f);
+        Setup(materials[DollData.MaterialWood], DollAssets.WoodTexture, Color.white, 0.62f);
+        Setup(materials[DollData.MaterialHead], DollAssets.HeadTexture, Color.white, 0.62f);
+        Setup(materials[DollData.MaterialShoe], null, new Color(0.19f, 0.11f, 0.075f), 0.45f);
+        Setup(materials[DollData.MaterialPin], null, new Color(0.13f, 0.09f, 0.07f), 0.35f);
 
         for (int i = 0; i < prefabRenderers.Count; i++)
         {

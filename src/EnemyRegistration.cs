@@ -40,7 +40,7 @@ internal static class EnemyRegistration
 
         AudioSource body = CreateSource(root, 1f, 22f);
         AudioSource voice = CreateSource(Child(root, "Voice", new Vector3(0f, 1.6f, 0f)), 1f, 26f);
-        AudioSource footsteps = CreateSource(Child(root, "Footsteps", new Vector3(0f, 0.1f, 0f)), 0.8f, 18f);
+        AudioSource footsteps = CreateSource(Child(root, DollAudio.FootstepObjectName, new Vector3(0f, 0.1f, 0f)), 0.8f, 18f);
         GameObject eye = Child(root, "Eye", new Vector3(0f, 1.55f, 0.15f));
 
         // The rig may be built before HDRP/Lit exists; DollRig then assigns materials later.

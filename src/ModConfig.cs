@@ -204,7 +204,7 @@ namespace OGWoodenDoll
             ConfigVersion = file.Bind("Internal", "ConfigVersion", 0,
                 "Used by the mod to apply new default values after an update. Do not edit.");
 
-            if (ConfigVersion.Value < 4)
+            if (ConfigVersion.Value < CurrentConfigVersion)
             {
                 var obsolete = ConfigVersion.Value < 3
                     ? new ConfigEntryBase[] { RunSpeedMultiplier, DetectionRange, DetectionFOV, AttackCooldown,

@@ -244,7 +244,8 @@ namespace OGWoodenDoll
                     {
                         // A different turn value than the other facing states, used while
                         // twerking.
-                        this.movement.FacePosition(this.targetPlayer.transform.position, 150f);
+                        this.movement.FacePosition(this.targetPlayer.transform.position,
+                            DollTwerkController.TurnAwayAngle);
                     }
                     if (this.twerk.Finished)
                     {
@@ -911,7 +912,8 @@ namespace OGWoodenDoll
                 }
                 this.headDistances[i] = distance;
             }
-            int id = HeadYawSolver.ChooseTarget(this.headDistances, this.headTargetId, 0.75f);
+            int id = HeadYawSolver.ChooseTarget(this.headDistances, this.headTargetId,
+                HeadTrackingController.SwitchMargin);
             // The RPC is sent only when the chosen target changes.
             if (id != this.headTargetId)
             {
