@@ -55,11 +55,11 @@ internal static class EnemyRegistration
         capsule.center = new Vector3(0f, 1f, 0f);
         capsule.height = Height;
         capsule.radius = 0.42f;
-        var bodyBody = col.AddComponent<Rigidbody>();
+        var rigidbody = col.AddComponent<Rigidbody>();
         // A trigger needs a Rigidbody on one side to raise events; kinematic so physics never
         // moves the doll.
-        bodyBody.isKinematic = true;
-        bodyBody.useGravity = false;
+        rigidbody.isKinematic = true;
+        rigidbody.useGravity = false;
 
         GameObject scan = Child(root, "ScanNode", new Vector3(0f, 1.7f, 0f));
         scan.layer = ScanNodeLayer;

@@ -6,7 +6,7 @@ namespace OGWoodenDoll;
 /// <summary>
 /// Makes the head watch somebody.
 ///
-/// <para>Rotates `head_pivot` in the root's local frame by a yaw and a pitch, each turned at a
+/// <para>Rotates `headPivot` in the root's local frame by a yaw and a pitch, each turned at a
 /// capped rate and held inside its range. Which player to watch is decided elsewhere and handed
 /// in through SetTarget.</para>
 /// </summary>
@@ -18,7 +18,7 @@ internal sealed class HeadTrackingController
     /// </summary>
     public const float SwitchMargin = 0.75f;
 
-    /// <summary>Where the head's rotation centre sits above head_pivot, along the root's up.</summary>
+    /// <summary>Where the head's rotation centre sits above headPivot, along the root's up.</summary>
     private const float HeadCentreAbovePivot = 0.3f;
 
     private readonly Transform root;

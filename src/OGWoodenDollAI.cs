@@ -619,24 +619,22 @@ namespace OGWoodenDoll
                 return;
             }
             this.NoteSeen(target);
+            this.lastBehaviour = this.PickBehaviour(true);
+            switch (this.lastBehaviour)
             {
-                this.lastBehaviour = this.PickBehaviour(true);
-                switch (this.lastBehaviour)
-                {
-                    case Behaviour.Stare:
-                        this.BeginStare();
-                        break;
-                    case Behaviour.Twerk:
-                        this.twerk.Begin();
-                        this.BeginTwerk();
-                        break;
-                    case Behaviour.Grab:
-                        this.BeginChase(true);
-                        break;
-                    default:
-                        this.BeginChase(false);
-                        break;
-                }
+                case Behaviour.Stare:
+                    this.BeginStare();
+                    break;
+                case Behaviour.Twerk:
+                    this.twerk.Begin();
+                    this.BeginTwerk();
+                    break;
+                case Behaviour.Grab:
+                    this.BeginChase(true);
+                    break;
+                default:
+                    this.BeginChase(false);
+                    break;
             }
         }
 
@@ -1272,9 +1270,9 @@ namespace OGWoodenDoll
 
             if (this.death != null)
             {
-                // The head pivot transform is passed as the body for the death sequence.
-                Transform body = this.bones != null ? this.bones[this.headBone] : null;
-                this.death.Begin(this.animator, this.sound, this.headBone, body);
+                // The head pivot transform is passed to the death sequence.
+                Transform headPivot = this.bones != null ? this.bones[this.headBone] : null;
+                this.death.Begin(this.animator, this.sound, this.headBone, headPivot);
             }
         }
     }
